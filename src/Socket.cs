@@ -18,8 +18,9 @@ namespace NEventSocketTools
         public InboundSocket socket;
         public static void SetLogProvider(NLog.Logger logProvider)
         {
+            Log = logProvider;
         }
-        private static readonly NLog.Logger Log = NLog.LogManager.GetCurrentClassLogger();
+        private static NLog.Logger Log = NLog.LogManager.GetCurrentClassLogger();
         private static string CommandArgument(string value)
         {
             if (value != null && (value.IndexOf('\r') >= 0 || value.IndexOf('\n') >= 0))

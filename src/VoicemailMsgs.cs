@@ -30,7 +30,7 @@ namespace NEventSocketTools
                 List<VoicemailMsgs> result = new List<VoicemailMsgs>();
                 for ( int rowCount=0; rowCount < Rowos; rowCount++ )
                 {
-                    if (String.IsNullOrEmpty(domainFilter) || table[rowCount][0].EndsWith("@" + domainFilter))
+                    if (String.IsNullOrEmpty(domainFilter) || table[rowCount][3] == domainFilter)
                     {
                         VoicemailMsgs a = new VoicemailMsgs
                         {
