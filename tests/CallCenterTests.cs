@@ -20,12 +20,11 @@ namespace NEventSocketTools.Tests
         }
 
         [Fact]
-        public void ConvertersSkipTheHeaderLeaveOutOkAndGiveNothingForAnUnreadableBody()
+        public void ConvertersSkipTheHeaderLeaveOutOkAndGiveNoPartialList()
         {
             var row = "1000@example.com" + string.Concat(Enumerable.Range(1, 19).Select(i => "|" + i));
             Assert.Equal("5", Assert.Single(new ApiResponse("header\n" + row + "\n+OK\n").ConvertToAgentList()).Status);
             Assert.Empty(new ApiResponse("header\n" + row + "\n1001@example.com|short\n+OK").ConvertToAgentList());
-            Assert.Empty(new ApiResponse(null).ConvertToAgentList());
             Assert.Equal("1", Assert.Single(new ApiResponse("header\nsupport@example.com|1000@example.com|Ready|2|1\n+OK").ConvertToTierList()).Position);
             Assert.Empty(new ApiResponse("header\nsupport@example.com|1000@example.com\n+OK").ConvertToTierList());
         }

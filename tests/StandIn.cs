@@ -17,6 +17,8 @@ namespace NEventSocketTools.Tests
     {
         static StandIn()
         {
+            // The stand-in runs in this process; with as few pool threads as cores, a sleep in src/ (ReloadGateways) stalls it.
+            System.Threading.ThreadPool.SetMinThreads(8, 8);
             FreeSwitchStandIn.Switch.Start(Path.Combine(AppContext.BaseDirectory, "data.json"));
         }
 

@@ -106,8 +106,8 @@ namespace NEventSocket.FreeSwitch
         public ChannelEvent ChannelData { get; set; }
     }
 
-    /// <summary>How a dialplan application ended: its Application-Response.</summary>
-    public class ApplicationResult
+    /// <summary>How a dialplan application (playback, record, say, …) ended: its Application-Response.</summary>
+    public class PlayResult
     {
         public bool Success { get; set; }
         public string ResponseText { get; set; }

@@ -71,7 +71,7 @@ namespace NEventSocket
         }
 
         /// <summary>Runs a dialplan application on the channel and waits until it ends or the channel hangs up.</summary>
-        public async Task<ApplicationResult> ExecuteApplication(string uuid, string application, string applicationArguments, bool eventLock, bool async)
+        public async Task<PlayResult> ExecuteApplication(string uuid, string application, string applicationArguments, bool eventLock, bool async)
         {
             var eventUuid = Guid.NewGuid().ToString();
             var end = NextEvent(e => (e.EventName == EventName.ChannelExecuteComplete && e.GetHeader("Application-UUID") == eventUuid)
@@ -79,22 +79,22 @@ namespace NEventSocket
             var reply = await SendCommand("sendmsg {0}\ncall-command: execute\nexecute-app-name: {1}\nexecute-app-arg: {2}\nevent-uuid: {3}\nevent-lock: {4}\nasync: {5}"
                 .Fmt(uuid, application, applicationArguments, eventUuid, eventLock.ToString().ToLowerInvariant(), async.ToString().ToLowerInvariant()));
             if (!reply.Success)
-                return new ApplicationResult { ResponseText = reply.ReplyText };
+                return new PlayResult { ResponseText = reply.ReplyText };
             var ended = await end;
             var response = ended.GetHeader("Application-Response") ?? ended.GetHeader("Hangup-Cause");
-            return new ApplicationResult
+            return new PlayResult
             {
                 Success = ended.EventName == EventName.ChannelExecuteComplete && !response.StartsWith("-ERR") && response != "FILE NOT FOUND",
                 ResponseText = response,
             };
         }
 
-        public Task<ApplicationResult> Play(string uuid, string file)
+        public Task<PlayResult> Play(string uuid, string file)
         {
             return ExecuteApplication(uuid, "playback", file, false, false);
         }
 
-        public Task<ApplicationResult> Say(string uuid, SayOptions options)
+        public Task<PlayResult> Say(string uuid, SayOptions options)
         {
             var method = options.Method == SayMethod.NA ? "N/A" : options.Method.Wire();
             return ExecuteApplication(uuid, "say", "en {0} {1} {2}".Fmt(options.Type.Wire(), method, options.Text), false, false);
