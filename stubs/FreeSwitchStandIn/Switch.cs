@@ -121,9 +121,15 @@ namespace FreeSwitchStandIn
             }
         }
 
+        /// <summary>Header lines, then an empty line, or a content-length header, an empty line and the body.</summary>
+        private static string Frame(string headers, string body)
+        {
+            return body == null ? headers + "\n\n" : string.Format("{0}\nContent-Length: {1}\n\n{2}", headers, Encoding.UTF8.GetByteCount(body), body);
+        }
+
         private static void Write(Stream stream, string headers, string body = null)
         {
-            var text = body == null ? headers + "\n\n" : string.Format("{0}\nContent-Length: {1}\n\n{2}", headers, Encoding.UTF8.GetByteCount(body), body);
+            var text = Frame(headers, body);
             lock (stream)
             {
                 stream.Write(Encoding.UTF8.GetBytes(text));
@@ -140,9 +146,8 @@ namespace FreeSwitchStandIn
         private static string Fire(string name, Dictionary<string, string> headers, string body = null)
         {
             var uuid = Guid.NewGuid().ToString();
-            var text = $"Event-Name: {name}\nEvent-UUID: {uuid}\n"
-                + string.Concat(headers.Select(h => $"{h.Key}: {Uri.EscapeDataString(h.Value)}\n"))
-                + (body == null ? "\n" : $"Content-Length: {Encoding.UTF8.GetByteCount(body)}\n\n{body}");
+            var text = Frame($"Event-Name: {name}\nEvent-UUID: {uuid}"
+                + MessageBuilder.Headers(headers.Select(h => KeyValuePair.Create(h.Key, Uri.EscapeDataString(h.Value)))), body);
             Console.WriteLine("event: {0} {1}{2}", name, string.Join(", ", headers.Select(h => h.Key + "=" + h.Value)), body == null ? "" : "\n" + body);
             lock (subscribers)
             {
