@@ -4,7 +4,7 @@ using NEventSocketTools;
 
 var socket = new Socket(args.Length > 0 ? args[0] : "127.0.0.1");
 await socket.SocketTest();
-Console.WriteLine("Connected to " + socket.ActiveIPEndPointString + ":8021");
+Console.WriteLine("Connected to " + socket.ActiveIPEndPoint);
 
 foreach (var agent in (await socket.GetCallcenterAgents()).ConvertToAgentList())
     Console.WriteLine($"agent {agent.Name}: {agent.Status}, {agent.State}");

@@ -36,7 +36,7 @@ namespace NEventSocketTools
                     try
                     {
                         socket = await
-                            InboundSocket.Connect(source.ActiveIPEndPointString, 8021, "ClueCon");
+                            InboundSocket.Connect(source.ActiveIPEndPointString, source.ActiveIPEndPoint.Port, source.Password);
                         break;
                     }
                     catch (Exception ex)
@@ -58,7 +58,7 @@ namespace NEventSocketTools
                 // Example: QueueTimeoutSec 60 gives 60000 ms. If no answer has been seen by then,
                 // tcs completes false, which leads to a hangup. Once ChannelAnswer is set, the
                 // timeout has no effect.
-                CancellationTokenSource src = new CancellationTokenSource(QueueTimeoutSec * 1000);
+                using CancellationTokenSource src = new CancellationTokenSource(QueueTimeoutSec * 1000);
                 src.Token.Register(() =>
                 {
                     if (!ChannelAnswer)
@@ -121,6 +121,8 @@ namespace NEventSocketTools
                                         {
                                             Log.Trace($"DelayBeforePlay: {DelayBeforePlay}ms");
                                             await Task.Delay(DelayBeforePlay);
+                                            if (IsHangup)
+                                                break;
                                             Log.Trace("Play: " + File);
                                             var response = await socket.Play(UUID, File);
                                             Log.Trace($"Played:  Success={response.Success}, ResponseText={response.ResponseText}");
@@ -181,7 +183,7 @@ namespace NEventSocketTools
         {
             try
             {
-                using (var socket = await InboundSocket.Connect(source.ActiveIPEndPointString, 8021, "ClueCon"))
+                using (var socket = await InboundSocket.Connect(source.ActiveIPEndPointString, source.ActiveIPEndPoint.Port, source.Password))
                 {
                     await socket.SubscribeEvents();
                     var originateOptions = new OriginateOptions

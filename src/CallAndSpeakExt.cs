@@ -18,7 +18,7 @@ namespace NEventSocketTools
         {
             try
             {
-                using (var socket = await InboundSocket.Connect(source.ActiveIPEndPointString, 8021, "ClueCon"))
+                using (var socket = await InboundSocket.Connect(source.ActiveIPEndPointString, source.ActiveIPEndPoint.Port, source.Password))
                 {
                     await socket.SubscribeEvents();
 
@@ -37,7 +37,7 @@ namespace NEventSocketTools
                     string UUID = result.ChannelData.UUID;
                     var speakoption = new SayOptions()
                     {
-                        Text = TextToSay,
+                        Text = TextToSay?.Replace("\r", "").Replace("\n", ""),
                         Type = SayType.NamePhonetic,
                         Method = SayMethod.NA,
                     };
@@ -56,7 +56,7 @@ namespace NEventSocketTools
         {
             try
             {
-                using (var socket = await InboundSocket.Connect(source.ActiveIPEndPointString, 8021, "ClueCon"))
+                using (var socket = await InboundSocket.Connect(source.ActiveIPEndPointString, source.ActiveIPEndPoint.Port, source.Password))
                 {
                     await socket.SubscribeEvents();
 
@@ -75,7 +75,7 @@ namespace NEventSocketTools
                     string UUID = result.ChannelData.UUID;
                     // The speak argument has the form engine|voice|text, here the flite engine
                     // with the awb voice.
-                    await socket.ExecuteApplication(UUID, "speak", "flite|awb| " + TextToSay, false, false);
+                    await socket.ExecuteApplication(UUID, "speak", "flite|awb| " + TextToSay?.Replace("\r", "").Replace("\n", ""), false, false);
                     await socket.Hangup(UUID, HangupCause.CallRejected);
                 }
             }

@@ -19,7 +19,7 @@ namespace NEventSocketTools
         {
             try
             {
-                using (var socket = await InboundSocket.Connect(source.ActiveIPEndPointString, 8021, "ClueCon"))
+                using (var socket = await InboundSocket.Connect(source.ActiveIPEndPointString, source.ActiveIPEndPoint.Port, source.Password))
                 {
                     var response = await socket.SendApi("sofia xmlstatus gateway " + gateway?.Replace("\r", "").Replace("\n", ""));
                     return XDocument.Parse(response.BodyText);

@@ -18,7 +18,7 @@ namespace NEventSocketTools
         {
             try
             {
-                using (var socket = await InboundSocket.Connect(source.ActiveIPEndPointString, 8021, "ClueCon"))
+                using (var socket = await InboundSocket.Connect(source.ActiveIPEndPointString, source.ActiveIPEndPoint.Port, source.Password))
                 {
                     var response = await socket.SendApi("show detailed_calls as xml");
                     return XDocument.Parse(response.BodyText);

@@ -24,7 +24,7 @@ namespace NEventSocketTools
                 content = new XDocument();
                 System.Threading.Tasks.Task.Run(async () => {
                     Log.Trace("ConnectMobile.Freeswitch.GetRegUsers");
-                    using (var socket = await InboundSocket.Connect(source.ActiveIPEndPointString, 8021, "ClueCon"))
+                    using (var socket = await InboundSocket.Connect(source.ActiveIPEndPointString, source.ActiveIPEndPoint.Port, source.Password))
                     {
                         Log.Trace("ConnectMobile.Freeswitch.GetRegUsers Socket connected!");
                         var reply = await socket.SendApi("sofia xmlstatus profile internal reg");

@@ -15,7 +15,7 @@ namespace NEventSocketTools
         public static async Task<string> GetUserPresence(this Socket source, string user)
         {
 
-            using (var socket = await InboundSocket.Connect(source.ActiveIPEndPointString, 8021, "ClueCon"))
+            using (var socket = await InboundSocket.Connect(source.ActiveIPEndPointString, source.ActiveIPEndPoint.Port, source.Password))
             {
                 var reply = await socket.SendApi("sofia_presence_data status */"+user?.Replace("\r", "").Replace("\n", ""));
                 if (reply.BodyText != null)

@@ -29,6 +29,7 @@ namespace NEventSocketTools
         }
         public IPEndPoint ActiveIPEndPoint { get; set; }
         public string ActiveIPEndPointString { get; set; }
+        public string Password { get; set; } = "ClueCon";
         public Socket(IPEndPoint endPoint)
         {
             NEventSocket.Logging.Logger.Configure(new Microsoft.Extensions.Logging.LoggerFactory());
@@ -45,7 +46,8 @@ namespace NEventSocketTools
         {
             if (socket == null || !socket.IsConnected)
             {
-                var conn = await InboundSocket.Connect(ActiveIPEndPointString, 8021, "ClueCon");
+                socket?.Dispose();
+                var conn = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password);
                 socket = conn;
             }
         }
@@ -57,7 +59,7 @@ namespace NEventSocketTools
         {
             try
             {
-                using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, 8021, "ClueCon"))
+                using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
                 {
                     return await socket.SendCommand(command);
                 }
@@ -71,7 +73,7 @@ namespace NEventSocketTools
         {
             try
             {
-                using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, 8021, "ClueCon"))
+                using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
                 {
                     return await socket.SendEvent(eventName, headers);
                 }
@@ -85,7 +87,7 @@ namespace NEventSocketTools
         {
             try
             {
-                using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, 8021, "ClueCon"))
+                using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
                 {
                     return await socket.SendApi(command); ;
                 }
@@ -98,7 +100,7 @@ namespace NEventSocketTools
         public async Task<ApiResponse> vm_fsdb_msg_get(string domain, string user, string uuid)
         {
             ApiResponse apiResponse;
-            using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, 8021, "ClueCon"))
+            using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
             {
                 apiResponse = await socket.SendApi($"vm_fsdb_msg_get 0 default {CommandArgument(domain)} {CommandArgument(user)} {CommandArgument(uuid).ToString()}")
                     .ConfigureAwait(false);
@@ -108,7 +110,7 @@ namespace NEventSocketTools
         public async Task<ApiResponse> vm_list(string userWithDomain)
         {
             ApiResponse apiResponse;
-            using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, 8021, "ClueCon"))
+            using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
             {
                 apiResponse = await socket.SendApi($"vm_list {CommandArgument(userWithDomain)}")
                     .ConfigureAwait(false);
@@ -118,7 +120,7 @@ namespace NEventSocketTools
         public async Task<ApiResponse> GetSipRegistration()
         {
             ApiResponse response;
-            using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, 8021, "ClueCon"))
+            using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
             {
                 response = await socket.SendApi($"sofia xmlstatus profile internal reg")
                     .ConfigureAwait(false);
@@ -134,7 +136,7 @@ namespace NEventSocketTools
         public async Task<ApiResponse> GetCallcenterAgents()
         {
             ApiResponse response;
-            using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, 8021, "ClueCon"))
+            using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
             {
                 response = await socket.SendApi($"callcenter_config agent list")
                     .ConfigureAwait(false);
@@ -149,7 +151,7 @@ namespace NEventSocketTools
         {
             Task.Run(async () =>
             {
-                using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, 8021, "ClueCon"))
+                using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
                 {
                     await socket.SendApi("callcenter_config agent reload " + CommandArgument(agent))
                             .ConfigureAwait(false);
@@ -159,7 +161,7 @@ namespace NEventSocketTools
         public async Task<ApiResponse> CallcenterAddAgent(string agent, Dictionary<string, string> keyValues)
         {
             ApiResponse response;
-            using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, 8021, "ClueCon"))
+            using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
             {
                 response = await socket.SendApi($"callcenter_config agent list {CommandArgument(agent)}")
                     .ConfigureAwait(false);
@@ -186,7 +188,7 @@ namespace NEventSocketTools
         }
         public async Task<ApiResponse> CallcenterDeleteAgent(string agent)
         {
-            using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, 8021, "ClueCon"))
+            using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
             {
                 return await socket.SendApi("callcenter_config agent del " + CommandArgument(agent))
                     .ConfigureAwait(false);
@@ -194,7 +196,7 @@ namespace NEventSocketTools
         }
         public async Task<ApiResponse> CallcenterReloadQueue(string queue)
         {
-            using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, 8021, "ClueCon"))
+            using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
             {
                 return await socket.SendApi("callcenter_config queue reload " + CommandArgument(queue));
             }
@@ -202,7 +204,7 @@ namespace NEventSocketTools
         public async Task<ApiResponse> GetCallcenterTiers()
         {
             ApiResponse response;
-            using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, 8021, "ClueCon"))
+            using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
             {
                 response = await socket.SendApi($"callcenter_config tier list")
                     .ConfigureAwait(false);
@@ -218,7 +220,7 @@ namespace NEventSocketTools
         public async Task<ApiResponse> CallcenterSetTier(string queue, string agent, Dictionary<string, string> keyValues)
         {
             ApiResponse response = null;
-            using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, 8021, "ClueCon"))
+            using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
             {
                 foreach (var item in keyValues)
                 {
@@ -240,7 +242,7 @@ namespace NEventSocketTools
         {
             try
             {
-                using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, 8021, "ClueCon"))
+                using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
                 {
                     await socket.SendApi("callcenter_config tier del " + CommandArgument(queue) + " " + CommandArgument(agent));
                 }
@@ -289,14 +291,14 @@ namespace NEventSocketTools
                 Dictionary<string, string> headers = new Dictionary<string, string>();
                 headers.Add("profile", "internal");
                 headers.Add("event-string", "uaCSTA");
-                headers.Add("user", "3000");
+                headers.Add("user", user);
                 headers.Add("host", "pbx.example");
                 headers.Add("content-type", "application/csta+xml");
-                var payload = ("[<? xml version = \"1.0\" encoding = \"UTF-8\" ?>\r\n                    " +
+                var payload = ("<?xml version = \"1.0\" encoding = \"UTF-8\" ?>\r\n                    " +
                                 "<SetDoNotDisturb xmlns = \"http://www.ecma-international.org/standards/ecma-323/csta/ed3\">\r\n                      " +
                                 "<device>{0}</device>\r\n                        " +
                                 "<doNotDisturbOn>{1}</doNotDisturbOn>\r\n                    </SetDoNotDisturb>")
-                                .Fmt("3000", "on");
+                                .Fmt(user, "on");
                 var response = await SendMessage(EventName.Notify.ToString(), headers, payload);
                 if (response.Success)
                 {
@@ -340,7 +342,7 @@ namespace NEventSocketTools
                 Log.Error("QuaviRix.Freeswitch.socket.PhoneCheckSync(string user) ({0})".Fmt(ex.Message));
             }
         }
-        public async Task<CommandReply> SendMessage(string eventName, IDictionary<string, string> headers = null, string body = null)
+        public async Task<CommandReply> SendMessage(string eventName, IDictionary<string, string> headers = null, string body = null, InboundSocket connection = null)
         {
             try
             {
@@ -360,14 +362,14 @@ namespace NEventSocketTools
 
                 if (body != null)
                 {
-                    builder.AppendFormat("content-length: {0}", body.Length.ToString());
+                    builder.AppendFormat("content-length: {0}", Encoding.UTF8.GetByteCount(body).ToString());
                     builder.Append("\n");
                     builder.Append("\n");
                     builder.AppendFormat("{0}", body.ToString());
                     builder.Append("\n");
                 }
 
-                var reply = await socket.SendCommand("sendevent {0}\n{1}".Fmt(eventName, builder.ToString()));
+                var reply = await (connection ?? socket).SendCommand("sendevent {0}\n{1}".Fmt(eventName, builder.ToString()));
                 return reply;
             }
             catch (Exception ex)
@@ -409,7 +411,7 @@ namespace NEventSocketTools
             Log.Debug("Diversion()");
             try
             {
-                using (await InboundSocket.Connect(ActiveIPEndPointString, 8021, "ClueCon"))
+                using (var connection = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
                 {
                     Dictionary<string, string> headers = new Dictionary<string, string>();
                     headers.Add("profile", "internal");
@@ -420,7 +422,7 @@ namespace NEventSocketTools
                     headers.Add("CSeq", "1300 NOTIFY");
                     headers.Add("Event", "yealink-xml");
                     headers.Add("Content-Type", "application/xml");
-                    var response = await SendMessage(EventName.Notify.ToString(), headers, payload);
+                    var response = await SendMessage(EventName.Notify.ToString(), headers, payload, connection);
                     Log.Debug("Diversion() response: " + response.ReplyText);
                 }
             }
@@ -435,7 +437,7 @@ namespace NEventSocketTools
             Log.Debug("Presence()");
             try
             {
-                using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, 8021, "ClueCon"))
+                using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
                 {
                     Dictionary<string, string> headers = new Dictionary<string, string>();
                     headers.Add("proto", "sip");
@@ -456,11 +458,11 @@ namespace NEventSocketTools
             }
         }
 
-        public async void ReloadGateways(string gateway)
+        public async Task ReloadGateways(string gateway)
         {
             try
             {
-                using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, 8021, "ClueCon"))
+                using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
                 {
                     await socket.SendApi("sofia profile external killgw " + CommandArgument(gateway));
                     System.Threading.Thread.Sleep(1000);
@@ -472,9 +474,9 @@ namespace NEventSocketTools
                 throw;
             }
         }
-        public async void RebootRegUser(string user)
+        public async Task RebootRegUser(string user)
         {
-            using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, 8021, "ClueCon"))
+            using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
             {
                 await socket.SendApi("sofia profile internal flush_inbound_reg " + CommandArgument(user) + " reboot");
             }
@@ -488,7 +490,7 @@ namespace NEventSocketTools
             try
             {
                 Log.Trace("SocketTest Start");
-                var socketTest = await InboundSocket.Connect(source.ActiveIPEndPointString, 8021, "ClueCon");
+                var socketTest = await InboundSocket.Connect(source.ActiveIPEndPointString, source.ActiveIPEndPoint.Port, source.Password);
 
                 Log.Trace("SocketTest OK");
                 socketTest.Dispose();

@@ -41,6 +41,13 @@ namespace NEventSocketTools.Tests
                 var answered = events.FindIndex(e => e.GetHeader("variable_cc_member_session_uuid") != null);
                 Assert.InRange(answered, 1, events.FindIndex(e => e.EventName == EventName.ChannelExecuteComplete));
                 Assert.Equal(2, events.Named(EventName.ChannelExecuteComplete).Count);
+                // The far end hangs up while the first play waits: nothing more is played, and nothing crashes.
+                var call = StandIn.Socket().CallAndPlayFile("loopback/cc_support/example.com", "example.com", Prompt, DelayBeforePlay: 1000, QueueTimeoutSec: 10);
+                await StandIn.Until(() => events.Named(EventName.ChannelAnswer).Count == 4);
+                await watcher.Hangup(events.Named(EventName.ChannelAnswer)[2].UUID);
+                await call;
+                await Task.Delay(1500);
+                Assert.Equal(2, events.Named(EventName.ChannelExecuteComplete).Count);
             }
         }
 
@@ -105,8 +112,8 @@ namespace NEventSocketTools.Tests
             var (watcher, events) = await StandIn.Watch();
             using (watcher)
             {
-                await StandIn.Socket().CallAndSay("loopback/1000", "Anna Berg");
-                await StandIn.Socket().CallAndSpeak("loopback/1000", "Anna Berg");
+                await StandIn.Socket().CallAndSay("loopback/1000", "Anna \r\nBerg");
+                await StandIn.Socket().CallAndSpeak("loopback/1000", "Anna \r\nBerg");
                 await StandIn.Until(() => events.Named(EventName.ChannelHangup).Count == 4);
                 Assert.Equal(new[] { "say en NAME_PHONETIC N/A Anna Berg: +OK", "speak flite|awb| Anna Berg: +OK" }, events.Named(EventName.ChannelExecuteComplete).Select(Ran));
                 Assert.All(events.Named(EventName.ChannelHangup), e => Assert.Equal("CALL_REJECTED", e.GetHeader("Hangup-Cause")));

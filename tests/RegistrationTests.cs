@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -34,8 +35,9 @@ namespace NEventSocketTools.Tests
         [Fact]
         public async Task RebootedUserIsNoLongerRegistered()
         {
-            StandIn.Socket().RebootRegUser("1001@example.com");
-            await StandIn.Until(() => !Registered("1001@example.com"));
+            await StandIn.Socket().RebootRegUser("1001@example.com");
+            Assert.False(Registered("1001@example.com"));
+            await Assert.ThrowsAnyAsync<Exception>(() => new Socket("127.0.0.2").RebootRegUser("1001@example.com"));
         }
 
         [Fact]
@@ -51,9 +53,11 @@ namespace NEventSocketTools.Tests
         {
             var socket = StandIn.Socket();
             // Off the test's synchronization context, whose thread the 1 s sleep between the two commands would block.
-            await Task.Run(() => socket.ReloadGateways("provider"));
+            var reload = Task.Run(() => socket.ReloadGateways("provider"));
             await StandIn.Until(async () => (await socket.GatewayStatus("provider")).Root.Name == "ERROR");
+            await reload;
             await StandIn.Until(async () => (await socket.GatewayStatus("provider")).Root.Name == "gateway");
+            await Assert.ThrowsAnyAsync<Exception>(() => new Socket("127.0.0.2").ReloadGateways("provider"));
         }
 
         [Fact]

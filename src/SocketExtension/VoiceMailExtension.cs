@@ -19,7 +19,7 @@ namespace NEventSocketTools.SocketExtension
         public static async Task<ApiResponse> RemoveVoiceMail(this Socket socketBase, string UserWithDomain, string message_uuid)
         {
             ApiResponse apiResponse;
-            using (var socket = await InboundSocket.Connect(socketBase.ActiveIPEndPointString, 8021, "ClueCon"))
+            using (var socket = await InboundSocket.Connect(socketBase.ActiveIPEndPointString, socketBase.ActiveIPEndPoint.Port, socketBase.Password))
             {
                 apiResponse = await socket.SendApi($"vm_delete {CommandArgument(UserWithDomain)} {CommandArgument(message_uuid)}").ConfigureAwait(false);
 
