@@ -20,19 +20,19 @@ namespace NEventSocketTools
             {
                 List<string[]> table = new List<string[]>();
                 string[] BodyList = response.BodyText.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
-                int Rowos = BodyList.Length;
-                // Example: "hdr\nrowA\nrowB\n+OK" splits into 4 lines, so Rowos becomes 3 and only
+                int Rows = BodyList.Length;
+                // Example: "hdr\nrowA\nrowB\n+OK" splits into 4 lines, so Rows becomes 3 and only
                 // rowA and rowB are read.
                 if (BodyList[BodyList.Length-1] == "+OK")
                 {
-                    Rowos = BodyList.Length - 1;
+                    Rows = BodyList.Length - 1;
                 }
                 foreach (var row in BodyList)
                 {
                     table.Add(row.Split(('|')));
                 }
                 List<Agent> result = new List<Agent>();
-                for (int rowCount = 1; rowCount < Rowos; rowCount++)
+                for (int rowCount = 1; rowCount < Rows; rowCount++)
                 {
                     if (String.IsNullOrEmpty(domainFilter) || table[rowCount][0].EndsWith("@" + domainFilter))
                     {

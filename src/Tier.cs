@@ -16,17 +16,17 @@ namespace NEventSocketTools
             {
                 List<string[]> table = new List<string[]>();
                 string[] BodyList = response.BodyText.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
-                int Rowos = BodyList.Length;
+                int Rows = BodyList.Length;
                 if (BodyList[BodyList.Length-1] == "+OK")
                 {
-                    Rowos = BodyList.Length - 1;
+                    Rows = BodyList.Length - 1;
                 }
                 foreach (var row in BodyList)
                 {
                     table.Add(row.Split(('|')));
                 }
                 List<Tier> result = new List<Tier>();
-                for (int rowCount = 1; rowCount < Rowos; rowCount++)
+                for (int rowCount = 1; rowCount < Rows; rowCount++)
                 {
                     if (String.IsNullOrEmpty(domainFilter) || table[rowCount][0].EndsWith("@" + domainFilter))
                     {

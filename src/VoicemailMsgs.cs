@@ -18,17 +18,17 @@ namespace NEventSocketTools
             {
                 List<string[]> table = new List<string[]>();
                 string[] BodyList = response.BodyText.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
-                int Rowos = BodyList.Length;
+                int Rows = BodyList.Length;
                 if (BodyList[BodyList.Length-1] == "+OK")
                 {
-                    Rowos = BodyList.Length - 1;
+                    Rows = BodyList.Length - 1;
                 }
                 foreach (var row in BodyList)
                 {
                     table.Add(row.Split((':')));
                 }
                 List<VoicemailMsgs> result = new List<VoicemailMsgs>();
-                for ( int rowCount=0; rowCount < Rowos; rowCount++ )
+                for ( int rowCount=0; rowCount < Rows; rowCount++ )
                 {
                     if (String.IsNullOrEmpty(domainFilter) || table[rowCount][3] == domainFilter)
                     {
