@@ -29,7 +29,7 @@ namespace NEventSocketTools
                 }
                 foreach (var row in BodyList)
                 {
-                    table.Add(row.Split(('|')));
+                    table.Add(row.Split('|'));
                 }
                 List<Agent> result = new List<Agent>();
                 for (int rowCount = 1; rowCount < Rows; rowCount++)
@@ -65,7 +65,7 @@ namespace NEventSocketTools
             {
 
             }
-            return new List<Agent>(); ;
+            return new List<Agent>();
         }
     }
     /// <summary>

@@ -47,8 +47,7 @@ namespace NEventSocketTools
             if (socket == null || !socket.IsConnected)
             {
                 socket?.Dispose();
-                var conn = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password);
-                socket = conn;
+                socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password);
             }
         }
         public void Close()
@@ -89,7 +88,7 @@ namespace NEventSocketTools
             {
                 using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
                 {
-                    return await socket.SendApi(command); ;
+                    return await socket.SendApi(command);
                 }
             }
             catch (Exception ex)
@@ -102,7 +101,7 @@ namespace NEventSocketTools
             ApiResponse apiResponse;
             using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
             {
-                apiResponse = await socket.SendApi($"vm_fsdb_msg_get 0 default {CommandArgument(domain)} {CommandArgument(user)} {CommandArgument(uuid).ToString()}")
+                apiResponse = await socket.SendApi($"vm_fsdb_msg_get 0 default {CommandArgument(domain)} {CommandArgument(user)} {CommandArgument(uuid)}")
                     .ConfigureAwait(false);
             }
             return apiResponse;
@@ -122,12 +121,8 @@ namespace NEventSocketTools
             ApiResponse response;
             using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
             {
-                response = await socket.SendApi($"sofia xmlstatus profile internal reg")
+                response = await socket.SendApi("sofia xmlstatus profile internal reg")
                     .ConfigureAwait(false);
-                if (response.Success)
-                {
-                    var result = response.BodyText;
-                }
 
             }
 
@@ -138,12 +133,8 @@ namespace NEventSocketTools
             ApiResponse response;
             using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
             {
-                response = await socket.SendApi($"callcenter_config agent list")
+                response = await socket.SendApi("callcenter_config agent list")
                     .ConfigureAwait(false);
-                if (response.Success)
-                {
-                    var result = response.BodyText;
-                }
             }
             return response;
         }
@@ -206,12 +197,8 @@ namespace NEventSocketTools
             ApiResponse response;
             using (var socket = await InboundSocket.Connect(ActiveIPEndPointString, ActiveIPEndPoint.Port, Password))
             {
-                response = await socket.SendApi($"callcenter_config tier list")
+                response = await socket.SendApi("callcenter_config tier list")
                     .ConfigureAwait(false);
-                if (response.Success)
-                {
-                    var result = response.BodyText;
-                }
 
             }
 
@@ -362,15 +349,14 @@ namespace NEventSocketTools
 
                 if (body != null)
                 {
-                    builder.AppendFormat("content-length: {0}", Encoding.UTF8.GetByteCount(body).ToString());
+                    builder.AppendFormat("content-length: {0}", Encoding.UTF8.GetByteCount(body));
                     builder.Append("\n");
                     builder.Append("\n");
-                    builder.AppendFormat("{0}", body.ToString());
+                    builder.Append(body);
                     builder.Append("\n");
                 }
 
-                var reply = await (connection ?? socket).SendCommand("sendevent {0}\n{1}".Fmt(eventName, builder.ToString()));
-                return reply;
+                return await (connection ?? socket).SendCommand("sendevent {0}\n{1}".Fmt(eventName, builder.ToString()));
             }
             catch (Exception ex)
             {

@@ -23,7 +23,7 @@ namespace NEventSocketTools
                 }
                 foreach (var row in BodyList)
                 {
-                    table.Add(row.Split(('|')));
+                    table.Add(row.Split('|'));
                 }
                 List<Tier> result = new List<Tier>();
                 for (int rowCount = 1; rowCount < Rows; rowCount++)
@@ -47,7 +47,7 @@ namespace NEventSocketTools
             {
 
             }
-            return new List<Tier>(); ;
+            return new List<Tier>();
         }
     }
     /// <summary>

@@ -25,7 +25,7 @@ namespace NEventSocketTools
                 }
                 foreach (var row in BodyList)
                 {
-                    table.Add(row.Split((':')));
+                    table.Add(row.Split(':'));
                 }
                 List<VoicemailMsgs> result = new List<VoicemailMsgs>();
                 for ( int rowCount=0; rowCount < Rows; rowCount++ )
@@ -54,7 +54,7 @@ namespace NEventSocketTools
             {
 
             }
-            return new List<VoicemailMsgs>(); ;
+            return new List<VoicemailMsgs>();
         }
     }
     /// <summary>
