@@ -35,13 +35,13 @@ namespace NEventSocketTools
                     }
 
                     string UUID = result.ChannelData.UUID;
-                    var speakoption = new SayOptions()
+                    var sayOptions = new SayOptions()
                     {
                         Text = TextToSay?.Replace("\r", "").Replace("\n", ""),
                         Type = SayType.NamePhonetic,
                         Method = SayMethod.NA,
                     };
-                    await socket.Say(UUID, speakoption);
+                    await socket.Say(UUID, sayOptions);
                     // The call is ended with cause CallRejected rather than normal clearing, even
                     // after the text was spoken.
                     await socket.Hangup(UUID, HangupCause.CallRejected);
